@@ -84,7 +84,7 @@ namespace GenericUnits.CodeImporters
             }
             object deviceInstance = importer.GetDevice(device, position, project);
 
-            List<(string File, UnitType Type)> units = new List<(string, UnitType)>();
+            List<(string File, string Scl, UnitType Type)> units = new List<(string, string, UnitType)>();
             foreach (UnitType type in Enum.GetValues(typeof(UnitType)))
             {
                 string typeFolder = Path.Combine(unitsFolder, type.ToString());
@@ -94,11 +94,12 @@ namespace GenericUnits.CodeImporters
                 {
                     if (visited.Add(file))
                     {
-                        foreach (string name in resolver.ResolveImplementation(file, SclFile(file), type))
+                        string scl = SclFile(file);
+                        foreach (string name in resolver.ResolveImplementation(file, scl, type))
                         {
                             Array.ForEach(files.Where(f => Path.GetFileNameWithoutExtension(f) == name).ToArray(), Visit);
                         }
-                        units.Add((file, type));
+                        units.Add((file, scl, type));
                     }
                 }
                 Array.ForEach(files, Visit);
@@ -111,7 +112,7 @@ namespace GenericUnits.CodeImporters
                 object rootFolder = units[i].Type == UnitType.UDT ? importer.GetUDTRootFolder(deviceInstance)
                     : units[i].Type == UnitType.TagTable ? importer.GetTagTablesRootFolder(deviceInstance)
                     : importer.GetCodeRootFolder(deviceInstance);
-                if (!importer.ImportImplementation(rootFolder, hierarchy, file, SclFile(file)))
+                if (!importer.ImportImplementation(rootFolder, hierarchy, file, units[i].Scl))
                 {
                     OutputFormatter.OutputFatalError("Cannot import " + file);
                     return false;
