@@ -223,7 +223,8 @@ namespace V13SP1Importer
 
         /// <summary>
         /// Returns null, and never starts the portal, when the customer ID file is absent. The
-        /// portal instance is kept so that closing can dispose it.
+        /// portal instance is kept so that closing can dispose it, and is disposed at once when
+        /// opening fails.
         /// </summary>
         protected override object OpenProjectImplementation(string ProjectPath)
         {
@@ -234,21 +235,35 @@ namespace V13SP1Importer
             }
 
             Tia = new TiaPortal(TiaPortalMode.WithoutUserInterface);
-            return Tia.Projects.Open(ProjectPath);
+            try
+            {
+                return Tia.Projects.Open(ProjectPath);
+            }
+            catch
+            {
+                Tia.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
         /// The project is saved before it is closed. Any failure in save, close or dispose is
-        /// reported and gives false, and the later steps are skipped.
+        /// reported and gives false. A failed save skips the close; the portal is always disposed.
         /// </summary>
         protected override bool CloseProjectImplementation(object projectInstance)
         {
             try
             {
                 Project proj = projectInstance as Project;
-                proj.Save();
-                proj.Close();
-                Tia.Dispose();
+                try
+                {
+                    proj.Save();
+                    proj.Close();
+                }
+                finally
+                {
+                    Tia.Dispose();
+                }
             }
             catch (Exception e)
             {
@@ -351,6 +366,7 @@ namespace V13SP1Importer
 
             // Read API path
             string opennessPath = apiRegKey.GetValue("Path") + "PublicAPI";
+            apiRegKey.Close();
             // Assumes the registry Path value ends with a separator, since "PublicAPI" is appended
             // directly.
             IEnumerable<string> apiVersions = Directory.EnumerateDirectories(opennessPath);

@@ -27,7 +27,7 @@ namespace V13SP1Importer
 
                 while ((line = file.ReadLine()) != null)
                 {
-                    if (line.Contains("<CallInfo"))
+                    if (line.Contains("<CallInfo") && line.Contains("Name=\""))
                     {
                         // The 6 skips the six characters of Name=" so the substring starts at the
                         // value.

@@ -139,11 +139,11 @@ namespace V13SP1Importer.Tests
         }
 
         [Fact]
-        public void ResolverGivesDistinctCallsInOrderAndWhatItReadBeforeAFailure()
+        public void ResolverGivesDistinctNamedCallsInOrderAndNothingForAMissingFile()
         {
             string file = Path.GetTempFileName();
-            File.WriteAllLines(file, new[] { "<CallInfo Name=\"B\" />", "<CallInfo Name=\"A\">", "<CallInfo Name=\"B\" />", "<CallInfo />", "<CallInfo Name=\"C\" />" });
-            var run = OnProject(CopySample(), project => new Resolver().ResolveImplementation(file, null, UnitType.Code).SequenceEqual(new[] { "B", "A" }));
+            File.WriteAllLines(file, new[] { "<CallInfo Name=\"B\" />", "<CallInfo Name=\"A\">", "<CallInfo Name=\"B\" />", "<CallInfo BlockType=\"FC\"", "Name=\"D\" />", "<CallInfo Name=\"C\" />" });
+            var run = OnProject(CopySample(), project => new Resolver().ResolveImplementation(file, null, UnitType.Code).SequenceEqual(new[] { "B", "A", "C" }) && new Resolver().ResolveImplementation(file + "x", null, UnitType.Code).Count == 0);
             Assert.True(run.Result);
             Assert.StartsWith("Error: ", run.Console);
         }
