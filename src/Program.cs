@@ -20,15 +20,14 @@ namespace V13SP1Importer
 
         static private Assembly OpennessV13SP1Resolver(object sender, ResolveEventArgs args)
         {
-            int j;
+            int commaIndex;
             // Only full assembly names containing a comma are handled. The simple name before the
             // comma becomes the DLL file name. Returning null lets the normal load failure happen.
-            if ((j = args.Name.IndexOf(',')) > -1)
+            if ((commaIndex = args.Name.IndexOf(',')) > -1)
             {
-                string dll = args.Name.Substring(0, j) + ".dll";
+                string dll = args.Name.Substring(0, commaIndex) + ".dll";
                 string BasePath = Importer.GetOpennessFolder();
-                string p = BasePath + Path.AltDirectorySeparatorChar + dll;
-                string f_path = Path.GetFullPath(p);
+                string f_path = Path.GetFullPath(BasePath + Path.AltDirectorySeparatorChar + dll);
                 if (File.Exists(f_path))
                 {
                     return Assembly.LoadFrom(f_path);
