@@ -183,8 +183,8 @@ namespace V13SP1Importer
             }
             else if (rootFolder is ControllerDatatypeSystemFolder)
             {
-                ControllerDatatypeSystemFolder ctsf = rootFolder as ControllerDatatypeSystemFolder;
-                ControllerDatatypeUserFolderAggregation uf = ctsf.Folders;
+                ControllerDatatypeSystemFolder cdsf = rootFolder as ControllerDatatypeSystemFolder;
+                ControllerDatatypeUserFolderAggregation uf = cdsf.Folders;
                 // Unlike the other two branches, there is no length check here. Skip(1) on an
                 // empty array just yields nothing, so the result is the same.
                 foreach (string folderName in foldersHierarchy.Skip(1).ToArray())
